@@ -34,6 +34,7 @@ namespace LnrInput
         string[] DllFilenames;
         ILnrInputDeviceDriver CurrentInputDevObject;
         ILnrInputDeviceDriver DevDriver;
+        IEnumerator EnumInputDriverList_2;
         int InputDrivers;
         int StatusReport;
         int ClientUpdatesTimeRange;
@@ -265,6 +266,8 @@ namespace LnrInput
         {
             Logger("LnrInput::Enumerating input devices ...");
 
+            this.EnumInputDriverList_2 = null;
+
             if (this.InputDriverList == null || (this.InputDriverList != null && this.InputDriverList.Count <= 0))
             {
                 return null;
@@ -331,10 +334,10 @@ namespace LnrInput
                 }
 
                 // Call DetectDevicesOnAvailablePorts for the first device in the list ... the rest of the calls
-                // should be driven from the event handler InputDevDriverObject_DeviceDiscoveryStatus ...
+                // should be driven from the event handler InputDevDriverObject_InputDeviceDiscoveryStatus ...
                 if (this.AsynchInputDetectionDriverList != null && this.AsynchInputDetectionDriverList.Count > 0)
                 {
-                    IEnumerator EnumInputDriverList_2 = this.AsynchInputDetectionDriverList.GetEnumerator();
+                    this.EnumInputDriverList_2 = this.AsynchInputDetectionDriverList.GetEnumerator();
                     if (EnumInputDriverList_2.MoveNext())
                     {
                         // Get the next input device driver object from the list
@@ -349,7 +352,7 @@ namespace LnrInput
                 Logger(e.ToString());
                 Trace.WriteLine(e.Message);
             }
-            return null;
+            return new LnrEnumString(this.DeviceList.ToArray().GetEnumerator());
         }
 
         private void InputDevDriverObject_InputDeviceLogBack(string LogMessage)
@@ -372,6 +375,8 @@ namespace LnrInput
             {
                 Logger("LnrInput::InputDevDriverObject_DeviceDiscovered = " + source.ToString());
             }
+
+            this.DeviceList.Add(source);
 
             object[] arg = new object[] { source };
             if (this.InputDeviceDiscovered != null)
@@ -403,6 +408,12 @@ namespace LnrInput
             else if (status == 0)
             {
                 this.StatusReport -= 1;
+
+                // Detect devices with the next asynchronous detection driver, if there is one ...
+                if (this.EnumInputDriverList_2 != null && this.EnumInputDriverList_2.MoveNext())
+                {
+                    ((ILnrInputDeviceDriver)this.EnumInputDriverList_2.Current).DetectDevicesOnAvailablePorts();
+                }
             }
 
             if (this.StatusReport <= 0 && this.DeviceDiscoveryStatus != null)
@@ -713,7 +724,7 @@ namespace LnrInput
         /// <returns></returns>
         private string[] LoadDriverFileNames()
         {
-            string strPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+            string strPath = System.IO.Path.GetDirectoryName(new Uri(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
 
             // Check to see if we an actual Path ...
             if (strPath == "")
@@ -721,14 +732,8 @@ namespace LnrInput
                 return null;
             }
 
-            // Get rid of the file://
-            if (strPath.Contains("file"))
-            {
-                strPath = strPath.Substring(6);
-            }
-
             // Append the sub directory name ...
-            strPath += "\\InputDevices";
+            strPath = Path.Combine(strPath, "InputDevices");
 
             if (this.DebugLevel > 0)
             {
