@@ -124,8 +124,9 @@ namespace LnrInput.Tests
         {
             string Port = Path.GetFileName(SerialPort.GetPortNames()[0]);
             this.Write(Port + ".serial", "VK_PLAY");
-            string Driver = Path.Combine(this.Folder, "StubInputDevices.dll");
-            File.Copy(Driver, this.Write("StubInputDevicesCopy.dll"), true);
+            string Copy = Path.Combine(this.Folder, "StubInputDevicesCopy.dll");
+            File.Copy(Path.Combine(this.Folder, "StubInputDevices.dll"), Copy, true);
+            this.Written.Add(Copy);
 
             this.EnumeratedClient();
 

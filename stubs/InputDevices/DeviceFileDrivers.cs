@@ -91,20 +91,20 @@ namespace StubInputDevices
             }
             this.UnLoadDriverObject();
             this.Caps = new Hashtable();
-            ArrayList Updates = new ArrayList();
+            ArrayList UpdateLines = new ArrayList();
             foreach (string Line in File.ReadAllLines(this.DeviceFile(InputDev.DeviceName)))
             {
-                int Equals = Line.IndexOf('=');
-                if (Equals > 0)
+                int Split = Line.IndexOf('=');
+                if (Split > 0)
                 {
-                    this.Caps[Line.Substring(0, Equals)] = Line.Substring(Equals + 1);
+                    this.Caps[Line.Substring(0, Split)] = Line.Substring(Split + 1);
                 }
                 else
                 {
-                    Updates.Add(Line);
+                    UpdateLines.Add(Line);
                 }
             }
-            this.Updates = (string[])Updates.ToArray(typeof(string));
+            this.Updates = (string[])UpdateLines.ToArray(typeof(string));
             this.NextUpdate = 0;
             this.LatestUpdate = "";
             this.LoadedDevice = InputDev;
@@ -163,8 +163,11 @@ namespace StubInputDevices
 
         public void SetUpdatesTimerRange(int UpdatesTime)
         {
-            this.UpdatesTime = UpdatesTime;
-            this.UpdatesTimer?.Change(UpdatesTime, UpdatesTime);
+            lock (this)
+            {
+                this.UpdatesTime = UpdatesTime;
+                this.UpdatesTimer?.Change(UpdatesTime, UpdatesTime);
+            }
         }
     }
 
