@@ -20,7 +20,6 @@ namespace StubInputDevices
         protected readonly string Folder = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
         readonly string Extension;
         readonly InputDevice.DeviceType Type;
-        InputDevice LoadedDevice;
         string[] Updates;
         Hashtable Caps;
         int NextUpdate;
@@ -107,7 +106,6 @@ namespace StubInputDevices
             this.Updates = (string[])UpdateLines.ToArray(typeof(string));
             this.NextUpdate = 0;
             this.LatestUpdate = "";
-            this.LoadedDevice = InputDev;
             this.UpdatesTimer = new Timer(this.SendUpdate, null, this.UpdatesTime, this.UpdatesTime);
             return InputDev;
         }
@@ -135,14 +133,13 @@ namespace StubInputDevices
         {
             lock (this)
             {
-                if (this.UpdatesTimer != null)
+                if (this.UpdatesTimer == null)
                 {
-                    this.UpdatesTimer.Dispose();
-                    this.UpdatesTimer = null;
+                    return false;
                 }
-                bool WasLoaded = this.LoadedDevice != null;
-                this.LoadedDevice = null;
-                return WasLoaded;
+                this.UpdatesTimer.Dispose();
+                this.UpdatesTimer = null;
+                return true;
             }
         }
 
@@ -153,7 +150,7 @@ namespace StubInputDevices
 
         public string GetCaps(string Id)
         {
-            return this.LoadedDevice != null && this.Caps.ContainsKey(Id) ? (string)this.Caps[Id] : "";
+            return this.UpdatesTimer != null && this.Caps.ContainsKey(Id) ? (string)this.Caps[Id] : "";
         }
 
         public string GetDeviceUpdates()
