@@ -46,8 +46,9 @@ namespace LnrInput
         private const Int32 INTERFACESAFE_FOR_UNTRUSTED_CALLER = 0x00000001;
         private const Int32 INTERFACESAFE_FOR_UNTRUSTED_DATA = 0x00000002;
 
-        // Success return code.
+        // Success and failure return codes.
         private const Int32 S_OK = 0;
+        private const Int32 E_FAIL = unchecked((Int32)0x80004005);
         #endregion
 
         #region Events
@@ -162,6 +163,7 @@ namespace LnrInput
             else
             {
                 this.InputDriverList.Clear();
+                this.InputDrivers = 0;
             }
 
             Logger("In LoadInputDrivers.............");
@@ -238,7 +240,7 @@ namespace LnrInput
                         Logger("Skipping filename = " + dllFile);
                     }
                 }
-                catch (BadImageFormatException e)
+                catch (Exception e)
                 {
                     Logger("Exception called while loading assemblies. Exception = " + e.Message);
 
@@ -288,6 +290,11 @@ namespace LnrInput
             }
             Logger("LnrInput::Starting with clear DeviceList = " + DeviceList.Count);
 
+            if (this.AsynchInputDetectionDriverList != null)
+            {
+                this.AsynchInputDetectionDriverList.Clear();
+            }
+
             try
             {
                 IEnumerator EnumInputDriverList = this.InputDriverList.GetEnumerator();
@@ -297,10 +304,13 @@ namespace LnrInput
                     ILnrInputDeviceDriver InputDevDriverObject = (ILnrInputDeviceDriver)EnumInputDriverList.Current;
 
                     // Add the event handler for the InputDeviceDiscovered event ...
+                    InputDevDriverObject.DeviceDiscovered -= new DeviceDiscoveredHandler(InputDevDriverObject_DeviceDiscovered);
                     InputDevDriverObject.DeviceDiscovered += new DeviceDiscoveredHandler(InputDevDriverObject_DeviceDiscovered);
 
+                    InputDevDriverObject.InputDeviceDiscoveryStatus -= new InputDeviceDiscoveryStatusHandler(InputDevDriverObject_InputDeviceDiscoveryStatus);
                     InputDevDriverObject.InputDeviceDiscoveryStatus += new InputDeviceDiscoveryStatusHandler(InputDevDriverObject_InputDeviceDiscoveryStatus);
 
+                    InputDevDriverObject.InputDeviceLogBack -= new InputDeviceLogBackHandler(InputDevDriverObject_InputDeviceLogBack);
                     InputDevDriverObject.InputDeviceLogBack += new InputDeviceLogBackHandler(InputDevDriverObject_InputDeviceLogBack);
 
                     // Can we enumerate for devices ...
@@ -351,6 +361,11 @@ namespace LnrInput
             {
                 Logger(e.ToString());
                 Trace.WriteLine(e.Message);
+
+                if (this.DeviceDiscoveryStatus != null)
+                {
+                    this.DeviceDiscoveryStatus(0);
+                }
             }
             return new LnrEnumString(this.DeviceList.ToArray().GetEnumerator());
         }
@@ -517,6 +532,11 @@ namespace LnrInput
         /// </summary>
         public void UnLoadDrivers()
         {
+            if (this.InputDriverList == null)
+            {
+                return;
+            }
+
             IEnumerator EnumInputDriverList = this.InputDriverList.GetEnumerator();
             while (EnumInputDriverList.MoveNext())
             {
@@ -742,6 +762,12 @@ namespace LnrInput
                 this.evLog.WriteEntry(strPath);
             }
 
+            // No driver folder, so no driver files ...
+            if (!Directory.Exists(strPath))
+            {
+                return null;
+            }
+
             string[] strFiles = Directory.GetFiles(strPath, "*.dll");
 
             return strFiles;
@@ -813,9 +839,10 @@ namespace LnrInput
         /// <returns></returns>
         public int GetInterfaceSafetyOptions(ref Guid riid, out int pdwSupportedOptions, out int pdwEnabledOptions)
         {
-            // Set the out parameters to return
-            pdwSupportedOptions = (INTERFACESAFE_FOR_UNTRUSTED_CALLER | INTERFACESAFE_FOR_UNTRUSTED_DATA);
-            pdwEnabledOptions = (INTERFACESAFE_FOR_UNTRUSTED_CALLER | INTERFACESAFE_FOR_UNTRUSTED_DATA);
+            // Set the out parameters to return: not safe for untrusted callers or data, since the client
+            // loads driver dlls, opens com ports and writes files
+            pdwSupportedOptions = 0;
+            pdwEnabledOptions = 0;
 
             // Return with success
             return S_OK;
@@ -832,6 +859,12 @@ namespace LnrInput
         /// <returns></returns>
         public int SetInterfaceSafetyOptions(ref Guid riid, Int32 dwOptionSetMask, Int32 dwEnabledOptions)
         {
+            // Refuse to be made safe for untrusted callers or data
+            if ((dwOptionSetMask & (INTERFACESAFE_FOR_UNTRUSTED_CALLER | INTERFACESAFE_FOR_UNTRUSTED_DATA)) != 0)
+            {
+                return E_FAIL;
+            }
+
             // Return with success
             return S_OK;
         }

@@ -5,6 +5,8 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Ports;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using System.Threading;
 using System.Xml;
 using Lnl.Video.Api.Interop;
@@ -79,11 +81,26 @@ namespace LnrInput.Tests
             return Done();
         }
 
+        /// <summary>
+        /// A plugin dll whose only type derives from a type of an assembly that is not there.
+        /// </summary>
+        string WriteBrokenPlugin()
+        {
+            AssemblyBuilder Missing = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("MissingBase"), AssemblyBuilderAccess.Save, Path.GetTempPath());
+            Type Base = Missing.DefineDynamicModule("MissingBase", "MissingBase.dll").DefineType("MissingBase", TypeAttributes.Public).CreateType();
+            AssemblyBuilder Plugin = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("BrokenPlugin"), AssemblyBuilderAccess.Save, this.Folder);
+            Plugin.DefineDynamicModule("BrokenPlugin", "BrokenPlugin.dll").DefineType("BrokenDriver", TypeAttributes.Public, Base).CreateType();
+            Plugin.Save("BrokenPlugin.dll");
+            this.Written.Add(Path.Combine(this.Folder, "BrokenPlugin.dll"));
+            return Path.Combine(this.Folder, "BrokenPlugin.dll");
+        }
+
         [Fact]
         public void LoadInputDrivers_LoadsDriversAndSkipsBadAndDirectXFiles()
         {
             string NotAssembly = this.Write("NotAnAssembly.dll", "not an assembly");
             string DirectX = this.Write("DirectX.Capture.dll", "not an assembly either");
+            string Broken = this.WriteBrokenPlugin();
             LnrInputClient Client = this.NewClient();
 
             Assert.Equal(1, Client.LoadInputDrivers());
@@ -93,6 +110,7 @@ namespace LnrInput.Tests
             Assert.Contains("Skipping filename = " + DirectX, Log);
             Assert.Contains(Log, Line => Line.StartsWith("Exception called while loading assemblies"));
             Assert.Contains("Attempting to open new filename = " + NotAssembly, Log);
+            Assert.Contains("Attempting to open new filename = " + Broken, Log);
         }
 
         [Fact]
@@ -104,6 +122,7 @@ namespace LnrInput.Tests
 
             this.Write("A.keys", "VK_PLAY");
             this.Write("B.keys", "VK_STOP");
+            Assert.Equal(1, Client.LoadInputDrivers());
             Assert.Equal(1, Client.LoadInputDrivers());
             ILvEnumerator Devices = Client.EnumInputDevices();
 
@@ -117,6 +136,11 @@ namespace LnrInput.Tests
                 Walked.Add(((InputDevice)Devices.Current).DeviceName);
             }
             Assert.Equal(new[] { "A", "B" }, Walked.OrderBy(Name => Name));
+
+            Client.EnumInputDevices();
+            Assert.True(WaitFor(() => this.Statuses.Count >= 4));
+            Assert.Equal(new[] { 1, 0, 1, 0 }, this.Statuses.ToArray());
+            Assert.Equal(new[] { "A", "A", "B", "B" }, this.Found.Select(Device => Device.DeviceName).OrderBy(Name => Name));
         }
 
         [Fact]
@@ -235,13 +259,16 @@ namespace LnrInput.Tests
         }
 
         [Fact]
-        public void ObjectSafetyAndLnrEnumString_AreSafeAndWalkTheList()
+        public void ObjectSafety_ClientIsNotSafeForUntrustedScriptsAndLnrEnumStringWalksTheList()
         {
             Guid Riid = Guid.Empty;
             int Supported;
             int Enabled;
-            Assert.Equal(0, new LnrInputClient().GetInterfaceSafetyOptions(ref Riid, out Supported, out Enabled));
-            Assert.Equal(new[] { 3, 3 }, new[] { Supported, Enabled });
+            LnrInputClient Client = new LnrInputClient();
+            Assert.Equal(0, Client.GetInterfaceSafetyOptions(ref Riid, out Supported, out Enabled));
+            Assert.Equal(new[] { 0, 0 }, new[] { Supported, Enabled });
+            Assert.NotEqual(0, Client.SetInterfaceSafetyOptions(ref Riid, 1, 1));
+            Assert.NotEqual(0, Client.SetInterfaceSafetyOptions(ref Riid, 2, 2));
 
             LnrEnumString Enum = new LnrEnumString(new[] { "a", "b" }.GetEnumerator());
             Assert.Equal(0, Enum.GetInterfaceSafetyOptions(ref Riid, out Supported, out Enabled));
