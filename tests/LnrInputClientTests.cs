@@ -91,8 +91,9 @@ namespace LnrInput.Tests
             AssemblyBuilder Plugin = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("BrokenPlugin"), AssemblyBuilderAccess.Save, this.Folder);
             Plugin.DefineDynamicModule("BrokenPlugin", "BrokenPlugin.dll").DefineType("BrokenDriver", TypeAttributes.Public, Base).CreateType();
             Plugin.Save("BrokenPlugin.dll");
-            this.Written.Add(Path.Combine(this.Folder, "BrokenPlugin.dll"));
-            return Path.Combine(this.Folder, "BrokenPlugin.dll");
+            string File = Path.Combine(this.Folder, "BrokenPlugin.dll");
+            this.Written.Add(File);
+            return File;
         }
 
         [Fact]
