@@ -34,7 +34,7 @@ namespace LnrInput
         string[] DllFilenames;
         ILnrInputDeviceDriver CurrentInputDevObject;
         ILnrInputDeviceDriver DevDriver;
-        IEnumerator EnumInputDriverList_2;
+        IEnumerator EnumAsynchInputDetectionDriverList;
         int InputDrivers;
         int StatusReport;
         int ClientUpdatesTimeRange;
@@ -268,7 +268,7 @@ namespace LnrInput
         {
             Logger("LnrInput::Enumerating input devices ...");
 
-            this.EnumInputDriverList_2 = null;
+            this.EnumAsynchInputDetectionDriverList = null;
 
             if (this.InputDriverList == null || (this.InputDriverList != null && this.InputDriverList.Count <= 0))
             {
@@ -347,11 +347,11 @@ namespace LnrInput
                 // should be driven from the event handler InputDevDriverObject_InputDeviceDiscoveryStatus ...
                 if (this.AsynchInputDetectionDriverList != null && this.AsynchInputDetectionDriverList.Count > 0)
                 {
-                    this.EnumInputDriverList_2 = this.AsynchInputDetectionDriverList.GetEnumerator();
-                    if (EnumInputDriverList_2.MoveNext())
+                    this.EnumAsynchInputDetectionDriverList = this.AsynchInputDetectionDriverList.GetEnumerator();
+                    if (EnumAsynchInputDetectionDriverList.MoveNext())
                     {
                         // Get the next input device driver object from the list
-                        ILnrInputDeviceDriver InputDevDriverObject = (ILnrInputDeviceDriver)EnumInputDriverList_2.Current;
+                        ILnrInputDeviceDriver InputDevDriverObject = (ILnrInputDeviceDriver)EnumAsynchInputDetectionDriverList.Current;
 
                         InputDevDriverObject.DetectDevicesOnAvailablePorts();
                     }
@@ -425,9 +425,9 @@ namespace LnrInput
                 this.StatusReport -= 1;
 
                 // Detect devices with the next asynchronous detection driver, if there is one ...
-                if (this.EnumInputDriverList_2 != null && this.EnumInputDriverList_2.MoveNext())
+                if (this.EnumAsynchInputDetectionDriverList != null && this.EnumAsynchInputDetectionDriverList.MoveNext())
                 {
-                    ((ILnrInputDeviceDriver)this.EnumInputDriverList_2.Current).DetectDevicesOnAvailablePorts();
+                    ((ILnrInputDeviceDriver)this.EnumAsynchInputDetectionDriverList.Current).DetectDevicesOnAvailablePorts();
                 }
             }
 
