@@ -88,12 +88,12 @@ namespace LnrInput
             this.ClientUpdatesTimeRange = 300; // In milliseconds (.3 seconds)
 
             // Update Log debugging
-            Microsoft.Win32.RegistryKey hkplmMachine = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(this.Get_LV_LNVSUITE_VSTR());
-            if (hkplmMachine != null)
+            Microsoft.Win32.RegistryKey hklmMachine = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(this.Get_LV_LNVSUITE_VSTR());
+            if (hklmMachine != null)
             {
-                if (hkplmMachine.GetValue("InputManagerDebug") != null)
+                if (hklmMachine.GetValue("InputManagerDebug") != null)
                 {
-                    this.DebugLevel = (int)hkplmMachine.GetValue("InputManagerDebug");
+                    this.DebugLevel = (int)hklmMachine.GetValue("InputManagerDebug");
                 }
                 if (this.DebugLevel > 0)
                 {
@@ -708,18 +708,18 @@ namespace LnrInput
         {
             string ConfigFilePath = "";
 
-            RegistryKey hkplmMachine = Registry.LocalMachine.OpenSubKey(this.Get_LV_LNVSUITE_VSTR());
+            RegistryKey hklmMachine = Registry.LocalMachine.OpenSubKey(this.Get_LV_LNVSUITE_VSTR());
 
-            if (hkplmMachine != null)
+            if (hklmMachine != null)
             {
-                if (hkplmMachine.GetValue("ConfigPath") != null)
+                if (hklmMachine.GetValue("ConfigPath") != null)
                 {
-                    ConfigFilePath = (string)hkplmMachine.GetValue("ConfigPath");
+                    ConfigFilePath = (string)hklmMachine.GetValue("ConfigPath");
                 }
                 else
-                    if (hkplmMachine.GetValue("InstallPath") != null)
+                    if (hklmMachine.GetValue("InstallPath") != null)
                     {
-                        ConfigFilePath = (string)hkplmMachine.GetValue("InstallPath");
+                        ConfigFilePath = (string)hklmMachine.GetValue("InstallPath");
                     }
             }
 
