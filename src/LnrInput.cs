@@ -105,7 +105,7 @@ namespace LnrInput
                         if (!Directory.Exists(root))
                             Directory.CreateDirectory(root);
 
-                        this.logFile = new StreamWriter((root + "\\LnrInputLog.txt"));
+                        this.logFile = new StreamWriter(root + "\\LnrInputLog.txt");
                     }
                     if (this.evLog == null)
                     {
@@ -458,7 +458,7 @@ namespace LnrInput
 
                 if (InputDev != null)
                 {
-                    this.CurrentInputDevObject = InputDev.DeviceDriver; ;
+                    this.CurrentInputDevObject = InputDev.DeviceDriver;
                 }
 
                 Logger("LnrInput::Loaded device " + (InputDev != null ? InputDev.DeviceName : ""));
@@ -929,7 +929,7 @@ namespace LnrInput
         /// <returns></returns>
         public override string ToString()
         {
-            return (string)DeviceName;
+            return DeviceName;
         }
         #endregion
     }
